@@ -147,13 +147,20 @@ namespace USB_8C2D
             int a =  GetMute();
 
             SetMute(1);
-            // Audio stays muted through the disable, both 3000 ms pauses and the re-enable.
-            SetDev(2);
-            System.Threading.Thread.Sleep(3000);
-            SetDev(1);
-            System.Threading.Thread.Sleep(3000);
-            SetMute(a);
-            CloseAdu();
+            // Audio stays muted through the disable, both 3000 ms pauses and the re-enable; the
+            // earlier state is put back even when SetDev throws.
+            try
+            {
+                SetDev(2);
+                System.Threading.Thread.Sleep(3000);
+                SetDev(1);
+                System.Threading.Thread.Sleep(3000);
+            }
+            finally
+            {
+                SetMute(a);
+                CloseAdu();
+            }
         }
 
         /// <summary>
@@ -193,7 +200,7 @@ namespace USB_8C2D
                         string hardwareID = (GetStringPropertyForDevice(devInfo,
                         devdata, (uint)1));
 
-                        if (hardwareID != null && hardwareID.Contains("PCI") && hardwareID.Contains("8086") && hardwareID.Contains("8C26"))
+                        if (hardwareID != null && hardwareID.Contains("PCI") && hardwareID.Contains("8086") && hardwareID.Contains("8C2D"))
                         {
                             int pulStatus = 0;
                             int pulProblemNumber = 0;
@@ -335,6 +342,15 @@ namespace USB_8C2D
                 ret = SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
                     propId, out RegType, PropertyBuffer, PropertyBufferSize,
                     ref RequiredSize);
+                // A property larger than the buffer is asked for again in a buffer of its size.
+                if (!ret && RequiredSize > PropertyBufferSize)
+                {
+                    PropertyBufferSize = RequiredSize;
+                    PropertyBuffer = Marshal.ReAllocHGlobal(PropertyBuffer, (IntPtr)PropertyBufferSize);
+                    ret = SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
+                        propId, out RegType, PropertyBuffer, PropertyBufferSize,
+                        ref RequiredSize);
+                }
 
                 // RequiredSize is the byte count the property needs, so only that many bytes are
                 // copied.

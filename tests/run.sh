@@ -24,8 +24,11 @@ check() {
 }
 
 # The job: mute, the first USB 8C2D controller disabled then enabled, the mute state put back.
+# A hardware-ID list longer than the first 512-byte buffer is read whole.
+long=$(printf 'USB\\VID_0BDA&PID_5801&REV_44%02d&MI_00,' $(seq 10 20))
 run <<TABLE
 $usb started -
+$usb started ${long%,}
 $usb started PCI\\VEN_8086&DEV_8C26&SUBSYS_05CA1028,PCI\\VEN_8086&DEV_8C26
 4d36e97d-e325-11ce-bfc1-08002be10318 started PCI\\VEN_8086&DEV_8C2D&SUBSYS_00000000
 $usb started PCI\\VEN_8086&DEV_8C2D&SUBSYS_05CA1028,PCI\\VEN_8086&DEV_8C2D
@@ -39,13 +42,14 @@ AudioControlDLL: mute 0'
   && [ "$(cat "$work/mute.txt")" = 0 ] && r=ok || r=no
 check "the job toggles the first USB 8C2D controller under mute" $r
 
-# No USB-class 8C2D device: the program stops with its own error and changes no device.
+# No USB-class 8C2D device: the program stops with its own error, changes no device and puts
+# the mute state back.
 run <<TABLE
 $usb started PCI\\VEN_8086&DEV_8C26&SUBSYS_05CA1028
 4d36e97d-e325-11ce-bfc1-08002be10318 started PCI\\VEN_8086&DEV_8C2D&SUBSYS_00000000
 TABLE
 [ $status -ne 0 ] && grep -qF '(Code 851967): No device found matching filter.' <<< "$out" \
-  && ! grep -q '^setupapi:' <<< "$out" && r=ok || r=no
+  && ! grep -q '^setupapi:' <<< "$out" && [ "$(cat "$work/mute.txt")" = 0 ] && r=ok || r=no
 check "no matching device stops with code 851967" $r
 
 echo "$passed passed, $failed failed"
