@@ -139,12 +139,12 @@ namespace USB_8C2D
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            GetUSB_82cd();
+            GetUSB_8C2D();
            
             OpenAdu();
             // The mute state is read before SetMute(1) so the original value can be restored
             // afterwards.
-            int a =  GetMute();
+            int oldMute = GetMute();
 
             SetMute(1);
             // Audio stays muted through the disable, both 3000 ms pauses and the re-enable; the
@@ -158,15 +158,15 @@ namespace USB_8C2D
             }
             finally
             {
-                SetMute(a);
+                SetMute(oldMute);
                 CloseAdu();
             }
         }
 
         /// <summary>
-        /// 获取82cd当前状态
+        /// 获取8C2D当前状态
         /// </summary>
-        static private int GetUSB_82cd()
+        static private int GetUSB_8C2D()
         {
             // Returns one of the Device* codes for the first matching controller, or 99 if
             // enumeration ends without a match.
