@@ -24,7 +24,7 @@ namespace USB_8C2D
 
         /// <summary>
         /// These numbers are passed straight to setupapi as StateChange; Disable gets 2 by
-        /// auto-increment, which is why SetDev takes 1 to enable and 2 to disable.
+        /// auto-increment.
         /// </summary>
         internal enum StateChangeAction : int
         {
@@ -151,9 +151,9 @@ namespace USB_8C2D
             // earlier state is put back even when SetDev throws.
             try
             {
-                SetDev(2);
+                SetDev(StateChangeAction.Disable);
                 System.Threading.Thread.Sleep(3000);
-                SetDev(1);
+                SetDev(StateChangeAction.Enable);
                 System.Threading.Thread.Sleep(3000);
             }
             finally
@@ -243,9 +243,9 @@ namespace USB_8C2D
         }
 
         /// <summary>
-        /// action 2 禁用 1启用
+        /// action Disable 禁用 Enable 启用
         /// </summary>
-        static private void SetDev(uint action)
+        static private void SetDev(StateChangeAction action)
         {
             Guid g = Guid.Empty;
             IntPtr devInfo = IntPtr.Zero;
@@ -283,10 +283,10 @@ namespace USB_8C2D
                             SP_PROPCHANGE_PARAMS propchange = new SP_PROPCHANGE_PARAMS();
 
                             propchange.ClassInstallHeader = header;
-                            propchange.StateChange = action;
-                            // Scope 1 is Scopes.Global, so the change applies across hardware
-                            // profiles. With this scope, HwProfile is not used.
-                            propchange.Scope = 1;
+                            propchange.StateChange = (uint)action;
+                            // Scopes.Global applies the change across hardware profiles. With this
+                            // scope, HwProfile is not used.
+                            propchange.Scope = (uint)Scopes.Global;
                             propchange.HwProfile = 0;
 
                             SetupDiSetClassInstallParams(devInfo, ref devdata,
