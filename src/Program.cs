@@ -152,9 +152,9 @@ namespace USB_8C2D
             try
             {
                 SetDev(StateChangeAction.Disable);
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
                 SetDev(StateChangeAction.Enable);
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
             }
             finally
             {
@@ -197,15 +197,15 @@ namespace USB_8C2D
                     {
                         // Property 1 is the hardware ID list, a multi-string whose entries are
                         // separated by null characters.
-                        string hardwareID = (GetStringPropertyForDevice(devInfo,
-                        devdata, (uint)1));
+                        string hardwareID = GetStringPropertyForDevice(devInfo,
+                        devdata, 1);
 
                         if (hardwareID != null && hardwareID.Contains("PCI") && hardwareID.Contains("8086") && hardwareID.Contains("8C2D"))
                         {
                             int pulStatus = 0;
                             int pulProblemNumber = 0;
                             int cr = CM_Get_DevNode_Status(ref pulStatus, ref pulProblemNumber, devdata.devInst, 0);
-                            if (cr == Program.CR_SUCCESS)
+                            if (cr == CR_SUCCESS)
                             {
 
                                 // DN_HAS_PROBLEM is tested first so that a disabled device is
@@ -269,8 +269,8 @@ namespace USB_8C2D
                     CheckError("SetupDiEnumDeviceInfo", -1);
                     if (devdata.classGuid == USB)
                     {
-                        string hardwareID = (GetStringPropertyForDevice(devInfo,
-                        devdata, (uint)1));
+                        string hardwareID = GetStringPropertyForDevice(devInfo,
+                        devdata, 1);
                         if (hardwareID != null && hardwareID.Contains("PCI")&& hardwareID.Contains("8086") && hardwareID.Contains("8C2D"))
                         {
 
@@ -295,7 +295,6 @@ namespace USB_8C2D
 
                             // The parameters installed by the previous call only take effect here.
                             SetupDiChangeState(devInfo, ref devdata);
-                            int LastError = Marshal.GetLastWin32Error();
 
                             CheckError("SetupDiChangeState", -1);
                             // Only the first matching device is changed.
@@ -338,8 +337,7 @@ namespace USB_8C2D
                 UInt32 PropertyBufferSize = 512;
                 PropertyBuffer = Marshal.AllocHGlobal((int)PropertyBufferSize);
                 RequiredSize = 0;
-                bool ret;
-                ret = SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
+                bool ret = SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
                     propId, out RegType, PropertyBuffer, PropertyBufferSize,
                     ref RequiredSize);
                 // A property larger than the buffer is asked for again in a buffer of its size.
